@@ -215,7 +215,7 @@ namespace Juiced2Setup
             if (!Directory.Exists(dir)) return "The folder does not exist:\r\n" + dir;
             if (SamePath(dir, Path.GetPathRoot(dir))) return "That is a whole drive, not an install folder.";
             if (!File.Exists(Path.Combine(dir, "setup.bat")) ||
-                !File.Exists(Path.Combine(dir, @"scripts\setup.ps1")) ||
+                !File.Exists(Path.Combine(dir, "scripts", "setup.ps1")) ||
                 !File.Exists(Path.Combine(dir, "juiced2_manifest.toml")))
                 return "This does not look like an Juiced 2 Recompiled install folder, so nothing was changed:\r\n" + dir;
             return null;
@@ -235,14 +235,14 @@ namespace Juiced2Setup
         private static string Normalize(string dir)
         {
             if (dir == null) return null;
-            try { return Path.GetFullPath(dir.Trim().Trim('"')).TrimEnd('\\'); }
+            try { return Path.GetFullPath(dir.Trim().Trim('"')).TrimEnd(Path.DirectorySeparatorChar); }
             catch (Exception) { return null; }
         }
 
         private static bool SamePath(string a, string b)
         {
             if (a == null || b == null) return false;
-            try { return string.Equals(Path.GetFullPath(a).TrimEnd('\\'), Path.GetFullPath(b).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase); }
+            try { return string.Equals(Path.GetFullPath(a).TrimEnd(Path.DirectorySeparatorChar), Path.GetFullPath(b).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase); }
             catch (Exception) { return false; }
         }
 
@@ -253,7 +253,7 @@ namespace Juiced2Setup
             try
             {
                 string p = Path.GetFullPath(path);
-                string d = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+                string d = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 return p.StartsWith(d, StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception) { return false; }

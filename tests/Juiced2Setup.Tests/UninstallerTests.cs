@@ -132,29 +132,27 @@ namespace Juiced2Setup.Tests
             string dir = MakeInstall();
             string manifest = Path.Combine(dir, "juiced2_manifest.toml");
             int before = Directory.GetFileSystemEntries(dir, "*", SearchOption.AllDirectories).Length;
-            Action refused = () =>
+            Action<string> refused = button =>
             {
                 int result = -1;
-                Answer(() => result = Uninstaller.Run(null, dir), "OK");
+                Answer(() => result = Uninstaller.Run(null, dir), button);
                 Assert.Equal(0, result);
             };
 
             File.Move(manifest, manifest + ".off");
-            refused();
+            refused("OK");
             File.Move(manifest + ".off", manifest);
 
             string game = Path.Combine(dir, "dist", "juiced2");
             File.Copy("/bin/sleep", game);
             using (Process p = Process.Start(new ProcessStartInfo(game, "60") { UseShellExecute = false }))
             {
-                try { refused(); }
+                try { refused("OK"); }
                 finally { p.Kill(); p.WaitForExit(); }
             }
             File.Delete(game);
 
-            int answer = -1;
-            Answer(() => answer = Uninstaller.Run(null, dir), "No");
-            Assert.Equal(0, answer);
+            refused("No");
             Assert.Equal(before, Directory.GetFileSystemEntries(dir, "*", SearchOption.AllDirectories).Length);
         }
     }

@@ -111,13 +111,13 @@ namespace Juiced2Setup
                     return 2; // the copy will do it
                 }
 
-                string gameSet = Path.Combine(dir, "assets");
-                bool gameset = IsReparse(gameSet);
-                bool customDir = !gameset && Directory.Exists(gameSet);
+                string assets = Path.Combine(dir, "assets");
+                bool assetsIsLink = IsReparse(assets);
+                bool keepAssets = !assetsIsLink && Directory.Exists(assets);
 
                 string msg = "This removes Juiced 2 Recompiled from:\r\n" + dir + "\r\n\r\n"
                            + "It does NOT touch your game files, Git or Visual Studio.";
-                if (customDir)
+                if (keepAssets)
                     msg += "\r\n\r\nThe 'assets' folder inside it holds real files (it is not a link to your game folder), so it will be kept.";
                 msg += "\r\n\r\nContinue?";
 
@@ -141,18 +141,18 @@ namespace Juiced2Setup
                 if (fromCopy) Thread.Sleep(1500); // give the copy that started this one a moment to exit
 
                 // Remove the link first, so the game folder is not touched whatever happens after.
-                if (gameset)
+                if (assetsIsLink)
                 {
-                    RunCmd("rmdir \"" + gameSet + "\"");
-                    if (IsReparse(gameSet) || Directory.Exists(gameSet))
+                    RunCmd("rmdir \"" + assets + "\"");
+                    if (IsReparse(assets) || Directory.Exists(assets))
                         throw new Exception("The link to your game folder could not be removed, so nothing was deleted. Your game files are safe.");
                 }
 
                 bool leftovers = false;
-                if (customDir)
+                if (keepAssets)
                 {
                     foreach (string sub in Directory.GetDirectories(dir))
-                        if (!SamePath(sub, gameSet)) { if (!DeleteDir(sub)) leftovers = true; }
+                        if (!SamePath(sub, assets)) { if (!DeleteDir(sub)) leftovers = true; }
                     foreach (string f in Directory.GetFiles(dir))
                         if (!DeleteFileSafe(f)) leftovers = true;
                 }
@@ -180,7 +180,7 @@ namespace Juiced2Setup
 
                 string done = "Juiced 2 Recompiled was removed from " + dir + ".";
                 if (leftovers) done += "\r\n\r\nSome files could not be deleted. Close anything that is using them and delete the folder by hand.";
-                if (customDir) done += "\r\n\r\nThe 'assets' folder was kept because it holds real files.";
+                if (keepAssets) done += "\r\n\r\nThe 'assets' folder was kept because it holds real files.";
                 if (deleteSaves)
                     done += savesLeft ? "\r\n\r\nSome of your saves could not be deleted." : "\r\n\r\nYour saves and settings were deleted.";
                 else if (Directory.Exists(savesDir))
